@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
+using MuLauncher;
 
 namespace SpecialGuard;
 
@@ -108,7 +109,7 @@ public sealed class ScanEngine
             await Task.Delay(180, ct);
 
             Emit(88, "Checking system timing...");
-            var speed = await Task.Run(() => AntiTamper.IsSpeedHackSuspected(), ct);
+            var speed = await Task.Run(() => AntiHack.IsSpeedHackSuspected(), ct);
             if (speed)
                 result.Detections.Add(new Detection { Category = "Speed hack", Name = "system clock manipulation", Severity = Severity.Block });
             await Task.Delay(160, ct);
