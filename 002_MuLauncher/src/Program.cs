@@ -42,7 +42,11 @@ namespace MuLauncher
                     // If the parent has already exited this throws, which is ignored, and the swap
                     // proceeds.
                     var p = Process.GetProcessById(parentPid);
+                    var waited = Stopwatch.StartNew();
                     p.WaitForExit(30000);
+                    // Mono's WaitForExit returns at once for a process that is not its child, so
+                    // the rest of the 30 seconds is waited out by polling HasExited.
+                    while (!p.HasExited && waited.ElapsedMilliseconds < 30000) Thread.Sleep(100);
                 }
                 catch { }
 
