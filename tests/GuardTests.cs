@@ -26,30 +26,30 @@ public sealed class GuardTests
     [InlineData(GuardForm.RunMode.Live, true, false)]
     [InlineData(GuardForm.RunMode.Test, false, false)]
     [InlineData(GuardForm.RunMode.Gate, true, true)]
-    public void The_window_scans_then_closes_or_stays_by_mode(GuardForm.RunMode mode, bool blocked, bool closes)
+    public void The_window_scans_then_closes_or_stays_by_mode(GuardForm.RunMode mode, bool blocked, bool closes) => OnUiThread(() =>
     {
         var config = blocked ? WriteConfig("""{"gameDir":"GAMEDIR","fileHashes":{"main.exe":"00"}}""", out _) : null;
         using var form = Show(new GuardForm(GuardConfig.Load(config), mode));
         bool closed = false;
         form.FormClosed += (_, _) => closed = true;
 
-        Assert.True(WaitFor(() => Field<ScanResult?>(form, "_result") != null, 30));
-        Assert.Equal(blocked, Field<ScanResult>(form, "_result").Blocked);
+        Assert.True(WaitFor(() => Field<bool>(form, "_verified") || Field<string?>(form, "_blockReason") != null, 30));
+        Assert.Equal(blocked ? "Missing game file: main.exe" : null, Field<string?>(form, "_blockReason"));
         Assert.Equal(closes, WaitFor(() => closed, 3));
         form.Close();
         Assert.Equal(blocked ? 1 : 0, Environment.ExitCode);
         Environment.ExitCode = 0;
-    }
+    });
 
     [Fact]
-    public void Closing_before_the_scan_ends_gives_exit_code_1()
+    public void Closing_before_the_scan_ends_gives_exit_code_1() => OnUiThread(() =>
     {
         using var form = Show(new GuardForm(GuardConfig.Load(null), GuardForm.RunMode.Gate));
         WaitFor(() => false, 0.5);
         form.Close();
         Assert.Equal(1, Environment.ExitCode);
         Environment.ExitCode = 0;
-    }
+    });
 
     [Fact]
     public void Gate_exit_code_is_0_when_clean_and_1_on_a_forbidden_process_or_a_modified_file()
@@ -60,9 +60,8 @@ public sealed class GuardTests
         File.WriteAllText(Path.Combine(gameDir, "main.exe"), "changed");
         Assert.Equal(1, RunExe("SpecialGuard.exe", $"--gate --config {config}"));
 
-        using var cheat = StartNamed("cheatengine-x86_64");
-        try { Assert.Equal(1, RunExe("SpecialGuard.exe", "--gate")); }
-        finally { cheat.Kill(); }
+        using (StartNamed("cheatengine-x86_64"))
+            Assert.Equal(1, RunExe("SpecialGuard.exe", "--gate"));
     }
 
     [Fact]
@@ -76,16 +75,14 @@ public sealed class GuardTests
         File.WriteAllText(Path.Combine(gameDir, "good.bin"), "game");
         File.WriteAllText(Path.Combine(gameDir, "changed.bin"), "changed");
         var cfg = GuardConfig.Load(config);
-        using var extra = StartNamed("sigextra-proc");
-        using var allowed = StartNamed("cheatengine-x86_64");
-        try
-        {
-            var result = await new ScanEngine(cfg).RunAsync(new Progress<ScanUpdate>());
-            var found = result.Detections.Select(d => $"{d.Category}: {d.Name}").OrderBy(s => s).ToArray();
-            Assert.Equal(["Cheat tool: sigextra-proc", "Missing game file: gone.bin", "Modified game file: changed.bin"], found);
-            Assert.NotNull(Signatures.Build(cfg).MatchWindowTitle("An Extra Window title"));
-        }
-        finally { extra.Kill(); allowed.Kill(); }
+        ScanResult result;
+        using (StartNamed("sigextra-proc"))
+        using (StartNamed("cheatengine-x86_64"))
+            result = await new ScanEngine(cfg).RunAsync(new Progress<ScanUpdate>());
+
+        var found = result.Detections.Select(d => $"{d.Category}: {d.Name}").OrderBy(s => s).ToArray();
+        Assert.Equal(["Cheat tool: sigextra-proc", "Missing game file: gone.bin", "Modified game file: changed.bin"], found);
+        Assert.NotNull(Signatures.Build(cfg).MatchWindowTitle("An Extra Window title"));
     }
 
     [Theory]

@@ -1,6 +1,8 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
@@ -39,13 +41,26 @@ static class Helpers
         return (T)type.GetField(name, flags)!.GetValue(owner is Type ? null : owner)!;
     }
 
-    /// <summary>A copy of /bin/sleep under the given name, so that process scans see that name.</summary>
-    public static Process StartNamed(string name)
+    /// <summary>
+    /// A copy of /bin/sleep under the given name, so that process scans see that name; it is
+    /// killed when disposed.
+    /// </summary>
+    public static IDisposable StartNamed(string name)
     {
         var path = Path.Combine(NewDir(), name);
         File.Copy("/bin/sleep", path);
         Process.Start("chmod", $"+x {path}")!.WaitForExit();
-        return Process.Start(path, "120")!;
+        var process = Process.Start(path, "120")!;
+        return new Killer(process);
+    }
+
+    sealed class Killer(Process process) : IDisposable
+    {
+        public void Dispose()
+        {
+            try { process.Kill(); } catch { }
+            process.Dispose();
+        }
     }
 
     public static string NewDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
@@ -63,10 +78,38 @@ static class Helpers
         return true;
     }
 
-    /// <summary>Shows a window on this thread, with the context that its awaits return to.</summary>
+    static readonly BlockingCollection<Action> UiWork = new();
+
+    static Helpers()
+    {
+        var ui = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var work in UiWork.GetConsumingEnumerable()) work();
+        }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+    }
+
+    /// <summary>
+    /// Runs a test's body on the one thread that all the tests' windows live on, as in a program:
+    /// Mono's Windows Forms hands work posted from other threads to a single window thread.
+    /// </summary>
+    public static void OnUiThread(Action body)
+    {
+        ExceptionDispatchInfo? error = null;
+        using var done = new ManualResetEventSlim();
+        UiWork.Add(() =>
+        {
+            try { body(); } catch (Exception e) { error = ExceptionDispatchInfo.Capture(e); }
+            done.Set();
+        });
+        done.Wait();
+        error?.Throw();
+    }
+
     public static T Show<T>(T form) where T : Form
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         form.Show();
         return form;
     }

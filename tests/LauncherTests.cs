@@ -23,7 +23,7 @@ public sealed class LauncherTests : IDisposable
     static string Status(MainForm form) => form.Controls.OfType<Label>().Last().Text;
 
     [Fact]
-    public void Window_opens_with_the_saved_settings()
+    public void Window_opens_with_the_saved_settings() => OnUiThread(() =>
     {
         ConfigGuard.SaveGameSettings(Config, "hero", 1280, 720, false);
         Assert.True(IsEncrypted());
@@ -32,10 +32,10 @@ public sealed class LauncherTests : IDisposable
         Assert.Equal("hero", form.Controls.OfType<TextBox>().Single().Text);
         Assert.Equal("1280 x 720", form.Controls.OfType<ComboBox>().Single().SelectedItem);
         Assert.False(form.Controls.OfType<CheckBox>().Single().Checked);
-    }
+    });
 
     [Fact]
-    public void Start_pins_the_server_while_the_game_runs_and_cleans_up_after()
+    public void Start_pins_the_server_while_the_game_runs_and_cleans_up_after() => OnUiThread(() =>
     {
         using var form = Show(new MainForm());
         form.Controls.OfType<TextBox>().Single().Text = "hero";
@@ -54,17 +54,16 @@ public sealed class LauncherTests : IDisposable
         Assert.True(WaitFor(() => StartButton(form).Enabled, 10));
         Assert.True(IsEncrypted());
         Assert.DoesNotContain("Server", ConfigText());
-    }
+    });
 
     [Fact]
-    public void A_forbidden_process_refuses_the_start_and_ends_a_running_game()
+    public void A_forbidden_process_refuses_the_start_and_ends_a_running_game() => OnUiThread(() =>
     {
         using var form = Show(new MainForm());
-        using (var cheat = StartNamed("cheatengine-x86_64"))
+        using (StartNamed("cheatengine-x86_64"))
         {
             StartButton(form).PerformClick();
             Assert.True(WaitFor(() => StartButton(form).Enabled, 30));
-            cheat.Kill();
         }
         Assert.Contains("cheatengine", Status(form));
         Assert.Null(Game(form));
@@ -73,18 +72,15 @@ public sealed class LauncherTests : IDisposable
         StartButton(form).PerformClick();
         Assert.True(WaitFor(() => Game(form) != null, 30), Status(form));
         var game = Game(form)!;
-        using (var cheat = StartNamed("cheatengine-x86_64"))
-        {
+        using (StartNamed("cheatengine-x86_64"))
             Assert.True(WaitFor(() => StartButton(form).Enabled, 30));
-            cheat.Kill();
-        }
         Assert.True(game.HasExited);
         Assert.Contains("cheatengine", Status(form));
         Assert.DoesNotContain("Server", ConfigText());
-    }
+    });
 
     [Fact]
-    public void A_missing_game_client_is_shown_and_the_server_lines_removed()
+    public void A_missing_game_client_is_shown_and_the_server_lines_removed() => OnUiThread(() =>
     {
         var client = Path.Combine(Dir, "main.exe");
         File.Move(client, client + ".away");
@@ -98,7 +94,7 @@ public sealed class LauncherTests : IDisposable
             Assert.DoesNotContain("Server", ConfigText());
         }
         finally { File.Move(client + ".away", client); }
-    }
+    });
 
     [Fact]
     public void Apply_swap_waits_for_the_parent_then_swaps_and_restarts()
@@ -129,11 +125,8 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public void The_signature_file_adds_to_the_built_in_lists()
     {
-        using (var named = StartNamed("sigtest-proc"))
-        {
+        using (StartNamed("sigtest-proc"))
             Assert.Contains("sigtest-proc", AntiHack.FindForbiddenProcess());
-            named.Kill();
-        }
         Assert.Contains("sigtest title", Field<List<string>>(typeof(AntiHack), "BlacklistTitles"));
         Assert.Contains("sigtest.dll", Field<HashSet<string>>(typeof(AntiHack), "SuspiciousDlls"));
         Assert.Contains("sigtest.sys", Field<HashSet<string>>(typeof(AntiHack), "ForbiddenDrivers"));

@@ -18,7 +18,6 @@ public sealed class GuardForm : Form
     private string _status = "";
     private string? _blockReason;
     private bool _verified;
-    private ScanResult? _result;
 
     public GuardForm(GuardConfig cfg, RunMode mode)
     {
@@ -40,7 +39,6 @@ public sealed class GuardForm : Form
         var progress = new Progress<ScanUpdate>(u => SetPreviewScanning(u.Percent, u.Status, u.CheckStates));
         var result = await new ScanEngine(_cfg).RunAsync(progress, _cancel.Token);
         if (_cancel.IsCancellationRequested) return;
-        _result = result;
         if (result.FirstBlock is { } d)
             SetPreviewBlocked(d.Detail.Length == 0 ? $"{d.Category}: {d.Name}" : $"{d.Category}: {d.Name} ({d.Detail})", _states);
         else
