@@ -29,7 +29,8 @@ public sealed class GuardTests
     public void The_window_scans_then_closes_or_stays_by_mode(GuardForm.RunMode mode, bool blocked, bool closes) => OnUiThread(() =>
     {
         var config = blocked ? WriteConfig("""{"gameDir":"GAMEDIR","fileHashes":{"main.exe":"00"}}""", out _) : null;
-        using var form = Show(new GuardForm(GuardConfig.Load(config), mode));
+        using var form = new GuardForm(GuardConfig.Load(config), mode);
+        form.Show();
         bool closed = false;
         form.FormClosed += (_, _) => closed = true;
 
@@ -44,7 +45,8 @@ public sealed class GuardTests
     [Fact]
     public void Closing_before_the_scan_ends_gives_exit_code_1() => OnUiThread(() =>
     {
-        using var form = Show(new GuardForm(GuardConfig.Load(null), GuardForm.RunMode.Gate));
+        using var form = new GuardForm(GuardConfig.Load(null), GuardForm.RunMode.Gate);
+        form.Show();
         WaitFor(() => false, 0.5);
         form.Close();
         Assert.Equal(1, Environment.ExitCode);

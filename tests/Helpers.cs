@@ -108,12 +108,6 @@ static class Helpers
         error?.Throw();
     }
 
-    public static T Show<T>(T form) where T : Form
-    {
-        form.Show();
-        return form;
-    }
-
     /// <summary>Runs one of the built programs from the test folder and waits for it to end.</summary>
     public static int RunExe(string exe, string args)
     {

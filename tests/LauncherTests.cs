@@ -37,7 +37,8 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public void Start_pins_the_server_while_the_game_runs_and_cleans_up_after() => OnUiThread(() =>
     {
-        using var form = Show(new MainForm());
+        using var form = new MainForm();
+        form.Show();
         form.Controls.OfType<TextBox>().Single().Text = "hero";
         StartButton(form).PerformClick();
         Assert.True(WaitFor(() => Game(form) != null, 30), Status(form));
@@ -59,7 +60,8 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public void A_forbidden_process_refuses_the_start_and_ends_a_running_game() => OnUiThread(() =>
     {
-        using var form = Show(new MainForm());
+        using var form = new MainForm();
+        form.Show();
         using (StartNamed("cheatengine-x86_64"))
         {
             StartButton(form).PerformClick();
@@ -86,7 +88,8 @@ public sealed class LauncherTests : IDisposable
         File.Move(client, client + ".away");
         try
         {
-            using var form = Show(new MainForm());
+            using var form = new MainForm();
+            form.Show();
             StartButton(form).PerformClick();
             Assert.True(WaitFor(() => StartButton(form).Enabled, 30));
             Assert.Contains("main.exe", Status(form));

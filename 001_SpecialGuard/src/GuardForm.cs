@@ -91,7 +91,7 @@ public sealed class GuardForm : Form
         for (int i = 0; i < ScanEngine.CheckLabels.Length; i++)
         {
             int y = 52 + i * 26;
-            var state = i < _states.Length ? _states[i] : CheckState.Pending;
+            var state = _states[i];
             var mark = state switch
             {
                 CheckState.Active => Brushes.DodgerBlue,

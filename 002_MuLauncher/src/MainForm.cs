@@ -95,8 +95,7 @@ public sealed class MainForm : Form
         _watching = true;
         int self = Process.GetCurrentProcess().Id;
         var threat = await Task.Run(() =>
-            AntiHack.FindForbiddenProcess()
-            ?? AntiHack.FindSuspiciousModule(game)
+            AntiHack.FindSuspiciousModule(game)
             ?? AntiHack.ScanForeignModules(game).Where(m => !m.Signed).Select(m => $"Unsigned module: {m.Path}").FirstOrDefault()
             ?? AntiHack.FindMemoryWriteOpener(game, self, self)
             ?? FindLauncherThreat());
