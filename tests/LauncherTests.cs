@@ -106,18 +106,34 @@ public sealed class LauncherTests : IDisposable
         File.Copy(Path.Combine(Dir, "MuLauncher.exe"), Path.Combine(dir, "MuLauncher.exe"));
         File.WriteAllText(Path.Combine(dir, "data.txt"), "old");
         File.WriteAllText(Path.Combine(dir, "data_new.txt"), "new");
+        // A new file that can't be moved, as one held locked, leaves its entry as it was.
+        File.WriteAllText(Path.Combine(dir, "locked.txt"), "old");
+        File.WriteAllText(Path.Combine(dir, "locked_new.txt"), "new");
+        Assert.Equal(0, Chattr("+i", Path.Combine(dir, "locked_new.txt")));
         using var parent = Process.Start("sleep", "2")!;
 
-        using (var swap = Process.Start(Path.Combine(dir, "MuLauncher.exe"), $"--apply-swap {parent.Id} data.txt")!)
+        try
+        {
+            using var swap = Process.Start(Path.Combine(dir, "MuLauncher.exe"), $"--apply-swap {parent.Id} data.txt locked.txt")!;
             Assert.True(swap.WaitForExit(30000));
+        }
+        finally { Chattr("-i", Path.Combine(dir, "locked_new.txt")); }
 
         Assert.True(parent.HasExited);
         Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "data.txt")));
         Assert.Equal("old", File.ReadAllText(Path.Combine(dir, "data.txt.old")));
         Assert.False(File.Exists(Path.Combine(dir, "data_new.txt")));
+        Assert.Equal("old", File.ReadAllText(Path.Combine(dir, "locked.txt")));
         Process? restarted = null;
         Assert.True(WaitFor(() => (restarted = Process.GetProcesses().FirstOrDefault(p => CommandLine(p).Contains(dir))) != null, 10));
         restarted!.Kill();
+    }
+
+    static int Chattr(string flag, string path)
+    {
+        using var p = Process.Start("chattr", $"{flag} {path}")!;
+        p.WaitForExit();
+        return p.ExitCode;
     }
 
     static string CommandLine(Process p)

@@ -65,6 +65,7 @@ namespace MuLauncher
                     // the entry is left as it is.
                     for (int attempt = 0; attempt < 40; attempt++)
                     {
+                        bool backedUp = false;
                         try
                         {
                             if (File.Exists(dst))
@@ -74,12 +75,16 @@ namespace MuLauncher
                                 // is removed first.
                                 try { if (File.Exists(oldP)) File.Delete(oldP); } catch { }
                                 File.Move(dst, oldP);
+                                backedUp = true;
                             }
                             File.Move(src, dst);
                             break;
                         }
                         catch
                         {
+                            // A failed move puts the current file back from its backup, removing
+                            // any copy that Mono's File.Move left at dst before it failed.
+                            if (backedUp) try { File.Delete(dst); File.Move(dst + ".old", dst); } catch { }
                             Thread.Sleep(500);
                         }
                     }
