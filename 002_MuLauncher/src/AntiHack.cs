@@ -240,8 +240,9 @@ public static class AntiHack
 
             // שחרור מצב
             data.dwStateAction = 2; // WTD_STATEACTION_CLOSE
-            // The struct is marshalled again so the close call sees the changed action and the
-            // state handle written by the first call.
+            // The state handle written by the first call is read back, and the struct is
+            // marshalled again so the close call sees the changed action and that handle.
+            data.hWVTStateData = Marshal.PtrToStructure<WINTRUST_DATA>(pData).hWVTStateData;
             Marshal.StructureToPtr(data, pData, true);
             WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pData);
 
