@@ -194,7 +194,7 @@ public sealed class ScanEngine
         Process[] all;
         // If enumeration fails the sequence is empty, so the process checks find nothing.
         try { all = Process.GetProcesses(); } catch { yield break; }
-        foreach (var p in all) yield return p;
+        foreach (var p in all) using (p) yield return p;
     }
 
     /// <summary>
