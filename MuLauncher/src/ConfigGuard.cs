@@ -18,11 +18,11 @@ public static class ConfigGuard
     {
         try
         {
-            var h = new byte[4];
+            var h = new byte[Magic.Length];
             using var fs = File.OpenRead(path);
             // A file shorter than four bytes, or one that cannot be opened, counts as not
             // encrypted rather than throwing.
-            return fs.Read(h, 0, 4) == 4 && h[0]==Magic[0] && h[1]==Magic[1] && h[2]==Magic[2] && h[3]==Magic[3];
+            return fs.Read(h, 0, Magic.Length) == Magic.Length && h[0]==Magic[0] && h[1]==Magic[1] && h[2]==Magic[2] && h[3]==Magic[3];
         }
         catch { return false; }
     }
@@ -31,11 +31,11 @@ public static class ConfigGuard
     private static string ReadConfig(string path)
     {
         var bytes = File.ReadAllBytes(path);
-        if (bytes.Length >= 4 && bytes[0]==Magic[0] && bytes[1]==Magic[1] && bytes[2]==Magic[2] && bytes[3]==Magic[3])
+        if (bytes.Length >= Magic.Length && bytes[0]==Magic[0] && bytes[1]==Magic[1] && bytes[2]==Magic[2] && bytes[3]==Magic[3])
         {
             // The key index restarts at zero after the four-byte header, matching
             // WriteConfigEncrypted, which scrambles the content before prepending Magic.
-            var data = bytes[4..];
+            var data = bytes[Magic.Length..];
             for (int i = 0; i < data.Length; i++)
                 data[i] ^= XorKey[i % XorKey.Length];
             return NoBom.GetString(data);
