@@ -98,7 +98,7 @@ public sealed class ScanEngine
             result.Detections.AddRange(fileHits);
             states[2] = fileHits.Any(d => d.Severity == Severity.Block)
                 ? CheckState.Fail
-                : (_cfg.FileHashes.Count == 0 ? CheckState.Ok : CheckState.Ok);
+                : CheckState.Ok;
             Emit(74, fileHits.Count > 0 ? "Game files modified." : "Game files verified.");
 
             // Stage 4: unauthorized software (window titles) + timing check
