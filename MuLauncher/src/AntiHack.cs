@@ -336,8 +336,7 @@ public static class AntiHack
             if (path is null) return true;
             var winDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             if (path.StartsWith(winDir, StringComparison.OrdinalIgnoreCase)) return true;
-            if (IsAuthenticodeSigned(path)) return true;
-            return false;
+            return IsAuthenticodeSigned(path);
         }
         catch { return true; }
     }
@@ -407,7 +406,7 @@ public static class AntiHack
                     if (hOther == IntPtr.Zero) continue;
                     // DUPLICATE_SAME_ACCESS keeps the original rights. The copy is used only to
                     // learn which process the handle points at.
-                    if (!DuplicateHandle(hOther, (IntPtr)(uint)e.HandleValue, hCurr, out hDup, 0, false, 0x2)) continue;
+                    if (!DuplicateHandle(hOther, (IntPtr)e.HandleValue, hCurr, out hDup, 0, false, 0x2)) continue;
                     if (GetProcessId(hDup) != gamePid) continue;
                     // The trust check runs last because it reads the owner's image and may verify
                     // its signature, which is the slowest step.
